@@ -70,6 +70,8 @@ namespace Common
             if (!Convert.ToBoolean(_checkToRunBackup))            
                 return Constants.BackupToRun.None;            
 
+            GenerateDiffBackupTimes(_settingsEditor);
+
             if (IsTimeForFullBackup()) 
                 return Constants.BackupToRun.Full;            
             else if (IsTimeForDiffBackup()) 
@@ -421,14 +423,16 @@ namespace Common
                 if (!backupDateTime.HasValue || backupFileInfo.LastWriteTime >= backupDateTime)
                     return true;
             }
-            
+
+            BackupFailed?.Invoke(null, EventArgs.Empty);
+            NotifyFailedBackup(backupName, backupDateTime, settingsEditor);
             return false;
         }
 
         static private void NotifyFailedBackup(string backupName, DateTime? backupDateTime, SettingsEditor settingsEditor)
         {
             if ( (Convert.ToBoolean(_notifyFullBackups) &&  backupName.ToLower().Contains("full")) || 
-                (Convert.ToBoolean(_notifyDiffBackups) && !backupName.ToLower().Contains("diff")))
+                (Convert.ToBoolean(_notifyDiffBackups) &&  backupName.ToLower().Contains("diff")))
                 EmailMethods.Send(backupName.ToLower().Contains("full"), backupDateTime, settingsEditor, _logFileName);            
         }
     }
