@@ -63,6 +63,7 @@ namespace Common
         public const string ElementAgencyName            = "AgencyName";
         public const string ElementOnSupport             = "OnSupport";
         public const string ElementSqlConnection         = "SQLConnection";
+        public const string ElementData247Address        = "Data247Address";
 
         public const string ThinDataServiceName          = "DataServices.ThinDataService";
         public const string ThickDataServiceName         = "DataServices.ThickDataService";

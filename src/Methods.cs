@@ -158,8 +158,8 @@ namespace Common {
 
 		public static string Data247(string phoneNumber) {
 			string phone = RemovePhoneFormatting(phoneNumber);
-			using (HttpWebResponse response = (HttpWebResponse) ((HttpWebRequest) (WebRequest.Create(string.Format("https://api.data24-7.com/v/2.0?user={0}&pass={1}&api=T"
-				, "<data247-user>", "<data247-password>")
+			using (HttpWebResponse response = (HttpWebResponse) ((HttpWebRequest) (WebRequest.Create(string.Format("{0}?user={1}&pass={2}&api=T"
+				, new SettingsEditor().ReadSetting(Constants.ElementData247Address, "https://api.data24-7.com/v/2.0"), "<data247-user>", "<data247-password>")
 				+ string.Format("&p1={0}", Uri.EscapeDataString(phone)))))
 				.GetResponse()) {
 				using (Stream s = response.GetResponseStream()) {
