@@ -144,7 +144,7 @@ namespace Common {
 		private static void CreateNewEndpoint(ChannelEndpointElementCollection endpointElements, string serviceName, string serviceURI) {
 
 			string bareName = serviceName.Replace("NetTcpBinding_", " ").Trim();
-			string namespaceName = string.Format("{0}Proxy", bareName.Replace("I", "").Trim());
+			string namespaceName = string.Format("{0}Proxy", (bareName.StartsWith("I") ? bareName.Substring(1) : bareName).Trim());
 
 			// This is pointing to a new service that is not yet configured to the system, so let's create a new service
 			ChannelEndpointElement newEndPoint = new ChannelEndpointElement();

@@ -95,6 +95,7 @@ namespace Common.Tests
         {
             Methods.WriteWCFConfigSetting("NetTcpBinding_ILogin", "server1", 8000);
             Methods.WriteWCFConfigSetting("NetTcpBinding_IOrders", "server2", 8001);
+            Methods.WriteWCFConfigSetting("NetTcpBinding_IInvoice", "server2", 8002);
 
             var endpoints = ServiceModelSectionGroup.GetSectionGroup(ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None))
                                                     .Client.Endpoints.Cast<ChannelEndpointElement>().ToDictionary(e => e.Name);
@@ -103,6 +104,7 @@ namespace Common.Tests
             Assert.Equal("net.tcp://server2:8001/Orders/", added.Address.ToString());
             Assert.Equal("OrdersProxy.IOrders", added.Contract);
             Assert.Equal("NetTcpBinding_StreamBinding", added.BindingConfiguration);
+            Assert.Equal("InvoiceProxy.IInvoice", endpoints["NetTcpBinding_IInvoice"].Contract);
         }
 
         [Fact]
