@@ -64,8 +64,10 @@ namespace Common
             else            
                 logPath = string.Format("{0}\\{1}.001", dirInfo.FullName, logFileNameNoExtension);            
 
-            // Creates an empty file right away so that the next call sees it as the latest.
+            // Creates an empty file right away and stamps its creation time, which an overwritten
+            // file would otherwise keep, so that the next call sees it as the latest.
             File.Create(logPath).Dispose();
+            File.SetCreationTime(logPath, DateTime.Now);
             return logPath;
         }
 
