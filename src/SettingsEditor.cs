@@ -33,7 +33,12 @@ namespace Common {
 				//get the connection string section
 				Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
 
-				config.ConnectionStrings.ConnectionStrings[name].ConnectionString = connection;
+				if (config.ConnectionStrings.ConnectionStrings[name] == null) {
+					config.ConnectionStrings.ConnectionStrings.Add(new ConnectionStringSettings(name, connection));
+				}
+				else {
+					config.ConnectionStrings.ConnectionStrings[name].ConnectionString = connection;
+				}
 
 				//save, but don't write section encrypted
 				config.Save(ConfigurationSaveMode.Modified);
@@ -126,7 +131,7 @@ namespace Common {
 					}
 				}
 				config.Save(ConfigurationSaveMode.Modified, true);
-				ConfigurationManager.RefreshSection(config.AppSettings.SectionInformation.Name);
+				ConfigurationManager.RefreshSection(ServiceModelSectionGroup.GetSectionGroup(config).Services.SectionInformation.SectionName);
 			}
 		}
 
