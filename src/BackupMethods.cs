@@ -144,7 +144,7 @@ namespace Common
 
                 // The loop starts at 07:00 and skips that first value, so the earliest slot is one
                 // interval later. With "Every 2 Hours" the slots are 09, 11, 13, 15, 17 and 19.
-                var eightAm = new TimeSpan(0, 7, 0, 0);
+                var sevenAm = new TimeSpan(0, 7, 0, 0);
                 var sevenPM = new TimeSpan(0, 19, 0, 0);
                 var intervalToIncrement = 1;
 
@@ -164,9 +164,9 @@ namespace Common
                         break;
                 }
 
-                for (var currentTime = eightAm; currentTime <= sevenPM; currentTime = currentTime.Add(new TimeSpan(0, intervalToIncrement, 0, 0)))
+                for (var currentTime = sevenAm; currentTime <= sevenPM; currentTime = currentTime.Add(new TimeSpan(0, intervalToIncrement, 0, 0)))
                 {
-                    if (currentTime > eightAm && currentTime <= sevenPM)
+                    if (currentTime > sevenAm && currentTime <= sevenPM)
                         _diffBackupTimes.Add(currentTime);                    
                 }
             }
