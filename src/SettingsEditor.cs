@@ -62,10 +62,7 @@ namespace Common {
 		public string GenerateSqlConnection(string connectionName, string computerName, string instanceName, string port, bool usePassword) {
 			var readSql = ReadConnectionString(connectionName);
 			var build = new SqlConnectionStringBuilder(readSql);
-			var sep = ",";
-			var sepChar = sep[0];
-			var serName = $"{computerName}\\{instanceName}{(!string.IsNullOrEmpty(port) ? $"{ sepChar }{port}" : string.Empty)}";
-			build.DataSource = serName;
+			build.DataSource = $"{computerName}\\{instanceName}{(!string.IsNullOrEmpty(port) ? $",{port}" : string.Empty)}";
 			build.IntegratedSecurity = !usePassword;
 			build.InitialCatalog = "IMS";
 			build.UserID = (usePassword ? "sa" : string.Empty);
