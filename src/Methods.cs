@@ -112,7 +112,7 @@ namespace Common {
 						return formatter.ReadObject(stream);
 					}
 					catch (Exception) {
-						return (Activator.CreateInstance(type));
+						return Activator.CreateInstance(type);
 					}
 				}
 			}
@@ -127,7 +127,6 @@ namespace Common {
 			// All the netTCP services in the config file MUST have a configuration symbol called NetTCPBinding_Ixxxxxx
 			// where xxxx is the service name you're trying to connect to
 			// EX. NetTCPBinding_ILogin which connects to an ILogin service
-			serviceNameFound = false;
 			Uri serverURI = new Uri(string.Format("net.tcp://{0}:{1}/{2}/", serverName, port, serviceName.Replace("NetTcpBinding_I", "")));
 			foreach (ChannelEndpointElement endpointElement in endpointElements) {
 				if (serviceName == endpointElement.Name) {
@@ -158,9 +157,9 @@ namespace Common {
 
 		public static string Data247(string phoneNumber) {
 			string phone = RemovePhoneFormatting(phoneNumber);
-			using (HttpWebResponse response = (HttpWebResponse) ((HttpWebRequest) (WebRequest.Create(string.Format("{0}?user={1}&pass={2}&api=T"
+			using (HttpWebResponse response = (HttpWebResponse) WebRequest.Create(string.Format("{0}?user={1}&pass={2}&api=T"
 				, new SettingsEditor().ReadSetting(Constants.ElementData247Address, "https://api.data24-7.com/v/2.0"), "<data247-user>", "<data247-password>")
-				+ string.Format("&p1={0}", Uri.EscapeDataString(phone)))))
+				+ string.Format("&p1={0}", Uri.EscapeDataString(phone)))
 				.GetResponse()) {
 				using (Stream s = response.GetResponseStream()) {
 					XElement xmlResult = XDocument.Load(s).Descendants().FirstOrDefault(n => n.Name == "sms_address");
