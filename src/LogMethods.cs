@@ -16,10 +16,9 @@ namespace Common
             var logPath              = string.Empty;
             var logFileNameNoExtension = logName + "Log";
 
-            var currentDirectory     = new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath;
-            var parent               = new DirectoryInfo(currentDirectory).Parent;
-            var parentAlias          = parent.FullName;
-            var dirInfo              = new DirectoryInfo(parentAlias + string.Format(@"\{0} Logs", logName));
+            var assemblyPath         = new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath;
+            var parent               = new DirectoryInfo(assemblyPath).Parent;
+            var dirInfo              = new DirectoryInfo(parent.FullName + string.Format(@"\{0} Logs", logName));
 
             if (!dirInfo.Exists)            
                 dirInfo.Create();            
@@ -40,21 +39,21 @@ namespace Common
                 if (extension.StartsWith("00"))
                 {
                     var lastDigit = Convert.ToInt16(extension.Last().ToString());
-                    lastDigit     = ++lastDigit;
+                    lastDigit++;
 
                     extension = lastDigit > 9 ? "0" + lastDigit : "00" + lastDigit;
                 }
                 else if (extension.StartsWith("0"))
                 {
                     var middleAndLastDigit = Convert.ToInt16(extension.Substring(1, 2));
-                    middleAndLastDigit     = ++middleAndLastDigit;
+                    middleAndLastDigit++;
 
                     extension = middleAndLastDigit > 99 ? middleAndLastDigit.ToString() : "0" + middleAndLastDigit;
                 }
                 else
                 {
                     var last3Digits = Convert.ToInt16(extension);
-                    last3Digits     = ++last3Digits;
+                    last3Digits++;
 
                     extension       = last3Digits > 999 ? "001" : last3Digits.ToString();
                 }
@@ -106,10 +105,9 @@ namespace Common
         static public string ReturnLogFileName(string path, string name)
         {
             var logFileNameNoExtension = "ServiceLog";
-            var currentDirectory       = new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath;
-            var parent                 = new DirectoryInfo(currentDirectory).Parent;
-            var parentAlias            = parent.FullName;
-            var serviceLogDirectory    = new DirectoryInfo(parentAlias + string.Format(@"\{0} Logs", "Service"));
+            var assemblyPath           = new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath;
+            var parent                 = new DirectoryInfo(assemblyPath).Parent;
+            var serviceLogDirectory    = new DirectoryInfo(parent.FullName + string.Format(@"\{0} Logs", "Service"));
 
             if (!serviceLogDirectory.Exists)
                 return CreateLog("Service");
