@@ -29,8 +29,8 @@ namespace Common
             {
                 // Changes the process-wide current directory as a side effect.
                 Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
-                var dllPath = classPath.Split('.')[0];
-                var path = Path.Combine(Environment.CurrentDirectory, dllPath) + ".dll";
+                var dllName = classPath.Split('.')[0];
+                var path = Path.Combine(Environment.CurrentDirectory, dllName) + ".dll";
                 if (File.Exists(path))                
                     return Activator.CreateInstance(Assembly.LoadFrom(path).GetType(classPath));                
             }
