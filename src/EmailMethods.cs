@@ -175,7 +175,7 @@ namespace Common
 
             var messageBody           = new StringBuilder();
             // Only the date is shown, not the time.
-            var backupTimeString      = backupTime.HasValue ? string.Format(" started at {0}", Convert.ToDateTime(backupTime).ToLongDateString()) : string.Empty;
+            var backupTimeString      = backupTime.HasValue ? string.Format(" started at {0}", backupTime.Value.ToLongDateString()) : string.Empty;
 
             messageBody.AppendLine(string.Format("Your {0} backup{1} failed to create a backup. Please contact Telnenia tech support at (555)555-0100 for assistance.",
                                                  (full) ? "Full" : "Differential", backupTimeString));
